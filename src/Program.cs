@@ -173,9 +173,9 @@ try
         options.FallbackPolicy = options.DefaultPolicy;
     });
 
-    // Sends every login redirect to a fixed path and every return redirect to /Home/Index, so any
-    // ReturnUrl query value is ignored.
-    builder.Services.ConfigureApplicationCookie(options =>
+    // Sends every login redirect of the "Cookies" scheme to a fixed path and every return redirect
+    // to /Home/Index, so any ReturnUrl query value is ignored.
+    builder.Services.Configure<CookieAuthenticationOptions>(CookieAuthenticationDefaults.AuthenticationScheme, options =>
     {
         try
         {

@@ -52,7 +52,7 @@ namespace WebPortal.Controllers
             // error page.
             if (!"Creative".Equals(theme))
             {
-                return RedirectToAction("Home", "Error", (int)HttpStatusCode.BadRequest);
+                return RedirectToAction("Home", "Error", new { id = (int)HttpStatusCode.BadRequest });
             }
 
             return View(model);
@@ -76,13 +76,13 @@ namespace WebPortal.Controllers
         {
             logger.LogDebug("Processing Login page (POST)...");
 
-            // A SAML IdP may post its response to the login URL. The form is forwarded to the SAML
-            // assertion handler before any model validation runs.
+            // A SAML IdP may post its response to the login URL. The browser posts the form again
+            // to the SAML assertion handler (307) before any model validation runs.
             if (HttpContext.Request.HasFormContentType
                 && HttpContext.Request.Form.TryGetValue("SAMLResponse", out var samlResponse))
             {
                 logger.LogInformation("SAMLResponse received from form on POST Login page");
-                return RedirectToAction("AssertionConsumerService", "SamlAuth");
+                return RedirectToActionPreserveMethod("AssertionConsumerService", "SamlAuth");
             }
 
             // Layout and its settings may be null when the request comes from AutoLogin or a bare
@@ -99,7 +99,7 @@ namespace WebPortal.Controllers
             }
             if (!ModelState.IsValid)
             {
-                return View(model);
+                return View("Login", model);
             }
 
             // An empty domain falls back to DevDomain in Development, or otherwise to the local
@@ -144,9 +144,8 @@ namespace WebPortal.Controllers
             var validPass = devCreds || credentialHelper.ValidateCredentials(ref isAdmin);
 
             var appControlIni = new AppControlIni();
-            // This runs before the validPass check, so an admin account is turned away with the
-            // admin message even when its password was wrong, and no failure audit is written for
-            // it.
+            // isAdmin is set only for valid credentials, so an admin with a wrong password gets
+            // the wrong-password message and a failure audit below.
             if (appControlIni.Data["Security"]["noweb4admin"] == "yes" & isAdmin)
             {
                 logger.LogInformation("Admin cannot connect from the web portal");
@@ -199,7 +198,7 @@ namespace WebPortal.Controllers
                         if (!twoFactorSettings.GetAllowNotConfiguredUsers())
                         {
                             ModelState.AddModelError("", Lang.Translate("V18", "NotConfiguredUsersAreNotAllowed"));
-                            return View(model);
+                            return View("Login", model);
                         }
                     }
                     else if (enabledStatus == EnabledStatus.Timeout)
@@ -227,17 +226,18 @@ namespace WebPortal.Controllers
 
             var days = 0;
             // The days value is filled in through ref. A positive count shows an expiry warning,
-            // and zero or less is treated as already expired.
+            // and zero or less is treated as already expired. TempData carries them over the
+            // redirect to Home.
             if (PasswordExpirationHelper.DisplayPasswordExpirationAlert(credentialHelper.Domain, credentialHelper.Login, ref days))
             {
                 if (days > 0)
                 {
-                    ViewBag.IsPasswordExpired = false;
-                    ViewBag.PasswordExpirationInDays = days;
+                    TempData["IsPasswordExpired"] = false;
+                    TempData["PasswordExpirationInDays"] = days;
                 }
                 else
                 {
-                    ViewBag.IsPasswordExpired = true;
+                    TempData["IsPasswordExpired"] = true;
                 }
             }
 

@@ -1,0 +1,6 @@
+namespace WebPortal.Common.Models
+{
+    public class ApplicationAssignment
+    {
+    }
+}
