@@ -34,10 +34,11 @@ namespace WebPortal.Models
         {
             // Set double quote to escape quotes in the command line arguments without htmlencoding
             // It is a workaround to be able to retrieve double quote and htmlencoding
-            if (!string.IsNullOrEmpty(ApplicationCmdLine) && ApplicationCmdLine.EndsWith("\""))
+            var applicationCmdLine = ApplicationCmdLine;
+            if (!string.IsNullOrEmpty(applicationCmdLine) && applicationCmdLine.EndsWith("\""))
             {
                 // Example: a command line ending in "b" becomes "b"\" before it is embedded.
-                ApplicationCmdLine = ApplicationCmdLine + "\\\"";
+                applicationCmdLine = applicationCmdLine + "\\\"";
             }
 
             // Generate a random number between 0 and 999 (3 digits max)
@@ -69,12 +70,10 @@ namespace WebPortal.Models
             codeBuilder.Append($"window.lang='as_browser';");
             // Path, startup and arguments share one field separated by '|', so any '|' inside them
             // would shift the parts.
-            codeBuilder.Append($"window.cmdline='{ApplicationPath}|{ApplicationStartup}|{ApplicationCmdLine}';");
+            codeBuilder.Append($"window.cmdline='{ApplicationPath}|{ApplicationStartup}|{applicationCmdLine}';");
             codeBuilder.Append($"document.title='{ApplicationName}';");
             string concatParams = codeBuilder.ToString();
 
-            // Called on each Get, so a second call appends the cmdline suffix again when it still
-            // ends with a quote.
             return EncodeHtml5ConnectionString(concatParams);
         }
 
