@@ -52,6 +52,8 @@ namespace WebPortal.Tests
 
         protected override void ConfigureWebHost(IWebHostBuilder builder)
         {
+            // As the service runs: Development would sign in with CustomSettings' Dev values.
+            builder.UseEnvironment("Production");
             builder.ConfigureTestServices(services =>
             {
                 services.AddControllers().AddApplicationPart(typeof(Portal).Assembly);
