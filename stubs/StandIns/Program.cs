@@ -57,11 +57,11 @@ app.MapGet("/saml/metadata", (HttpRequest request) =>
     return Results.Content(new Saml2Metadata(entityDescriptor).CreateMetadata().ToXml(), "application/xml");
 });
 
-// Signs a response for the user (and a "password" claim when one is given) and returns the form
+// Signs a response for the user (its name, and a "password" claim when one is given) and returns the form
 // that posts it to the portal.
-app.MapGet("/saml/login", (string user, string password) =>
+app.MapGet("/saml/login", (string user, string password = null) =>
 {
-    var claims = new List<Claim> { new Claim(ClaimTypes.NameIdentifier, user) };
+    var claims = new List<Claim> { new Claim(ClaimTypes.NameIdentifier, user), new Claim(ClaimTypes.Name, user) };
     if (!string.IsNullOrEmpty(password))
     {
         claims.Add(new Claim("password", password));
