@@ -19,8 +19,9 @@ namespace System.DirectoryServices
         public static KeyDataCollection Find(string domain, string name)
         {
             var isLocal = string.IsNullOrEmpty(domain) || domain.Equals(Environment.MachineName, StringComparison.OrdinalIgnoreCase);
+            var key = isLocal ? name : domain + @"\" + name;
             var data = Read();
-            return data.Sections.ContainsSection(isLocal ? name : domain + @"\" + name) ? data[isLocal ? name : domain + @"\" + name] : null;
+            return data.Sections.ContainsSection(key) ? data[key] : null;
         }
     }
 }
