@@ -32,7 +32,8 @@ namespace WebPortal.Controllers
         {
             var binding = new Saml2PostBinding();
             var response = new Saml2AuthnResponse(config);
-            binding.ReadSamlResponse(Request.ToGenericHttpRequest(), response);
+            var genericRequest = Request.ToGenericHttpRequest();
+            binding.ReadSamlResponse(genericRequest, response);
             if (response.Status != Saml2StatusCodes.Success)
             {
                 logger.LogWarning("SAML response status: {Status}", response.Status);
@@ -41,7 +42,7 @@ namespace WebPortal.Controllers
             try
             {
                 // Checks the signature against the IdP's certificates and the audience.
-                binding.Unbind(Request.ToGenericHttpRequest(), response);
+                binding.Unbind(genericRequest, response);
             }
             catch (Exception ex)
             {

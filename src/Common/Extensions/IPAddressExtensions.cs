@@ -15,10 +15,7 @@ namespace WebPortal.Common.Extensions
             {
                 return false;
             }
-            if (address.IsIPv4MappedToIPv6)
-            {
-                address = address.MapToIPv4();
-            }
+            address = Unmapped(address);
             if (address.AddressFamily == AddressFamily.InterNetworkV6)
             {
                 return address.IsIPv6UniqueLocal || address.IsIPv6LinkLocal;
@@ -39,8 +36,8 @@ namespace WebPortal.Common.Extensions
                 return false;
             }
 
-            var local = (address.IsIPv4MappedToIPv6 ? address.MapToIPv4() : address).GetAddressBytes();
-            var remote = (other.IsIPv4MappedToIPv6 ? other.MapToIPv4() : other).GetAddressBytes();
+            var local = Unmapped(address).GetAddressBytes();
+            var remote = Unmapped(other).GetAddressBytes();
             if (local.Length != remote.Length)
             {
                 return false;
@@ -64,6 +61,12 @@ namespace WebPortal.Common.Extensions
                 }
             }
             return true;
+        }
+
+        // An IPv4 client of a dual-stack socket, ::ffff:a.b.c.d, as plain IPv4.
+        private static IPAddress Unmapped(IPAddress address)
+        {
+            return address.IsIPv4MappedToIPv6 ? address.MapToIPv4() : address;
         }
     }
 }

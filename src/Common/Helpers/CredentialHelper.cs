@@ -33,26 +33,24 @@ namespace WebPortal.Common.Helpers
         {
             try
             {
-                bool isValid;
+                bool? isWebValid = null;
                 var webCredentials = isWebCredentials ? new FileIniDataParser().ReadFile(Path.Combine(Product.InstallPath, "WebCredentials.ini")) : null;
                 if (webCredentials != null && webCredentials.Sections.ContainsSection(Login))
                 {
                     // The web login names the Windows account (DOMAIN\user) that it signs in as.
                     var webLogin = webCredentials[Login];
-                    isValid = password == webLogin["Password"];
+                    isWebValid = password == webLogin["Password"];
                     var account = webLogin["Account"].Split('\\');
                     Domain = account[0];
                     Login = account[1];
                 }
-                else
-                {
-                    using var context = CreateContext();
-                    isValid = context.ValidateCredentials(Login, password);
-                }
 
+                // One context of the Windows account, after any mapping, checks the password and
+                // the groups.
+                using var context = CreateContext();
+                var isValid = isWebValid ?? context.ValidateCredentials(Login, password);
                 if (isValid)
                 {
-                    using var context = CreateContext();
                     using var user = UserPrincipal.FindByIdentity(context, IdentityType.SamAccountName, Login);
                     isAdmin = user != null && user.GetAuthorizationGroups().Any(group => "Administrators".Equals(group.Name, StringComparison.OrdinalIgnoreCase));
                 }
