@@ -303,13 +303,13 @@ namespace WebPortal.Controllers
 
             logger.LogInformation("User {Username} is logging out.", User.Identity?.Name);
 
+            // The session keeps the credentials of every sign-in, so it goes with the sign-out.
+            // Negotiate has no sign-out of its own: clearing the session is all its logout does.
+            HttpContext.Session.Clear();
+
             // The sign-out scheme follows the identity's AuthenticationType. SAML users go to
             // single logout instead of being shown the logged-out view.
-            if (User.Identity.AuthenticationType == "Negotiate")
-            {
-                await HttpContext.SignOutAsync("Negotiate");
-            }
-            else if (User.Identity.AuthenticationType == "Cookies")
+            if (User.Identity.AuthenticationType == "Cookies")
             {
                 await HttpContext.SignOutAsync("Cookies");
             }

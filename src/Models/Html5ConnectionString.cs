@@ -7,7 +7,7 @@ namespace WebPortal.Models
 {
     /// <summary>
     /// Connection data for the browser HTML5 client. Values are placed between single quotes in a
-    /// JavaScript snippet without escaping.
+    /// JavaScript snippet; the credentials, which users type, are escaped for it.
     /// </summary>
     public class Html5ConnectionString
     {
@@ -50,17 +50,17 @@ namespace WebPortal.Models
 
             if (!isEncryptionEnabled)
             {
-                codeBuilder.Append($"window.domain='{Domain}';");
-                codeBuilder.Append($"window.user='{Username}';");
-                codeBuilder.Append($"window.pass='{Password}';");
+                codeBuilder.Append($"window.domain='{HttpUtility.JavaScriptStringEncode(Domain)}';");
+                codeBuilder.Append($"window.user='{HttpUtility.JavaScriptStringEncode(Username)}';");
+                codeBuilder.Append($"window.pass='{HttpUtility.JavaScriptStringEncode(Password)}';");
             }
             else
             {
                 // With encryption enabled the values get a "[-1" prefix; the values themselves are
-                // not transformed here.
-                codeBuilder.Append($"window.domain='[-1{Domain}';");
-                codeBuilder.Append($"window.user='[-1{Username}';");
-                codeBuilder.Append($"window.pass='[-1{Password}';");
+                // only escaped here.
+                codeBuilder.Append($"window.domain='[-1{HttpUtility.JavaScriptStringEncode(Domain)}';");
+                codeBuilder.Append($"window.user='[-1{HttpUtility.JavaScriptStringEncode(Username)}';");
+                codeBuilder.Append($"window.pass='[-1{HttpUtility.JavaScriptStringEncode(Password)}';");
             }
 
             codeBuilder.Append($"window.code='{Code}';");

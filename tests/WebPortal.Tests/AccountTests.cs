@@ -164,6 +164,7 @@ namespace WebPortal.Tests
             Assert.Contains("You are signed out", await response.Content.ReadAsStringAsync());
             Assert.Contains(response.Headers.GetValues("Set-Cookie"), cookie => cookie.StartsWith(".AspNetCore.Cookies=;"));
             Assert.Equal("/Account/Login", (await client.GetAsync("/")).Headers.Location.OriginalString);
+            Assert.Equal("{}", await client.GetStringAsync("/Test/Session"));
 
             Assert.Contains("Access denied", await portal.Client().GetStringAsync("/Account/AccessDenied"));
         }

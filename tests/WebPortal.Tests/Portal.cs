@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
@@ -157,9 +158,11 @@ namespace WebPortal.Tests
     }
 
     /// <summary>
-    /// Shows the session of the caller, so that tests see what a sign-in stored there.
+    /// Shows the session of the caller, so that tests see what a sign-in stored there, and what a
+    /// sign-out left.
     /// </summary>
     [Route("Test/Session")]
+    [AllowAnonymous]
     public class SessionController : Controller
     {
         public IActionResult Get()

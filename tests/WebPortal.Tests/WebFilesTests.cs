@@ -42,16 +42,16 @@ namespace WebPortal.Tests
         {
             var connection = new Html5ConnectionString
             {
-                Domain = "CORP", Username = "dave", Password = "p w", Server = "app01", Port = 3390, ApplicationName = "Notes",
+                Domain = "CORP", Username = "dave", Password = "p' w", Server = "app01", Port = 3390, ApplicationName = "Notes",
                 ApplicationPath = "C:\\Apps", ApplicationStartup = "notes.exe", ApplicationCmdLine = "/open \"a b\"",
             };
             var script = Decode(connection.Get(false));
-            Assert.Matches(@"^window\.randomnum='\d{1,3}';window\.domain='CORP';window\.user='dave';window\.pass='p w';window\.code='';window\.server='app01';window\.port='3390';window\.webport='3389';window\.lang='as_browser';window\.cmdline='C:\\Apps\|notes\.exe\|/open ""a b""\\""';document\.title='Notes';$", script);
+            Assert.Matches(@"^window\.randomnum='\d{1,3}';window\.domain='CORP';window\.user='dave';window\.pass='p\\u0027 w';window\.code='';window\.server='app01';window\.port='3390';window\.webport='3389';window\.lang='as_browser';window\.cmdline='C:\\Apps\|notes\.exe\|/open ""a b""\\""';document\.title='Notes';$", script);
             var again = Decode(connection.Get(false));
             Assert.Equal(script.Substring(script.IndexOf(';')), again.Substring(again.IndexOf(';')));
 
             var encrypted = Decode(connection.Get(true));
-            Assert.Contains("window.domain='[-1CORP';window.user='[-1dave';window.pass='[-1p w';window.code=''", encrypted);
+            Assert.Contains("window.domain='[-1CORP';window.user='[-1dave';window.pass='[-1p\\u0027 w';window.code=''", encrypted);
         }
     }
 }
