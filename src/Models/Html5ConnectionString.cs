@@ -48,19 +48,24 @@ namespace WebPortal.Models
             // Range 0 to 999, drawn from a cryptographic generator.
             codeBuilder.Append($"window.randomnum='{randomNumFor3Digits}';");
 
+            // The credentials are typed by users, so they are escaped for the single-quoted literals.
+            var domain = HttpUtility.JavaScriptStringEncode(Domain);
+            var username = HttpUtility.JavaScriptStringEncode(Username);
+            var password = HttpUtility.JavaScriptStringEncode(Password);
+
             if (!isEncryptionEnabled)
             {
-                codeBuilder.Append($"window.domain='{HttpUtility.JavaScriptStringEncode(Domain)}';");
-                codeBuilder.Append($"window.user='{HttpUtility.JavaScriptStringEncode(Username)}';");
-                codeBuilder.Append($"window.pass='{HttpUtility.JavaScriptStringEncode(Password)}';");
+                codeBuilder.Append($"window.domain='{domain}';");
+                codeBuilder.Append($"window.user='{username}';");
+                codeBuilder.Append($"window.pass='{password}';");
             }
             else
             {
                 // With encryption enabled the values get a "[-1" prefix; the values themselves are
                 // only escaped here.
-                codeBuilder.Append($"window.domain='[-1{HttpUtility.JavaScriptStringEncode(Domain)}';");
-                codeBuilder.Append($"window.user='[-1{HttpUtility.JavaScriptStringEncode(Username)}';");
-                codeBuilder.Append($"window.pass='[-1{HttpUtility.JavaScriptStringEncode(Password)}';");
+                codeBuilder.Append($"window.domain='[-1{domain}';");
+                codeBuilder.Append($"window.user='[-1{username}';");
+                codeBuilder.Append($"window.pass='[-1{password}';");
             }
 
             codeBuilder.Append($"window.code='{Code}';");
