@@ -126,7 +126,6 @@ try
                         localIp = localIp.MapToIPv4();
                     }
 
-                    var isPrivateLocal = localIp.IsPrivate();
                     // A loopback client counts as same-subnet even though it is not private. The
                     // domain branch below still requires isPrivateRemote, so loopback alone does
                     // not select Negotiate there.
@@ -183,7 +182,7 @@ try
             options.Events.OnRedirectToLogin = context =>
             {
                 context.Response.Redirect("/Account/Login");
-                return Task.FromResult(0);
+                return Task.CompletedTask;
             };
 
             options.Events.OnRedirectToReturnUrl = context =>
