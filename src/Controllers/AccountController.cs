@@ -79,7 +79,7 @@ namespace WebPortal.Controllers
             // A SAML IdP may post its response to the login URL. The browser posts the form again
             // to the SAML assertion handler (307) before any model validation runs.
             if (HttpContext.Request.HasFormContentType
-                && HttpContext.Request.Form.TryGetValue("SAMLResponse", out var samlResponse))
+                && HttpContext.Request.Form.TryGetValue("SAMLResponse", out _))
             {
                 logger.LogInformation("SAMLResponse received from form on POST Login page");
                 return RedirectToActionPreserveMethod("AssertionConsumerService", "SamlAuth");
@@ -91,7 +91,7 @@ namespace WebPortal.Controllers
             model.Layout ??= new LayoutViewModel();
             if (model.Layout.WebPortalSettings == null)
             {
-                model.Layout.WebPortalSettings = new Common.Models.ReadOnlyWebPortalSettings();
+                model.Layout.WebPortalSettings = new ReadOnlyWebPortalSettings();
             }
             if (model.Layout.JsSettings == null)
             {
@@ -127,14 +127,14 @@ namespace WebPortal.Controllers
             // and the admin block below cannot apply.
             var devCreds = env.IsDevelopment() && settings.DevUsername.Equals(model.Login.Username) && settings.DevDomain.Equals(model.Login.Domain) && settings.DevPassword.Equals(model.Login.Password);
 
-            var loginModel = new WebPortal.Common.Models.LoginModel
+            var loginModel = new LoginModel
             {
                 Domain = model.Login.Domain,
                 Password = model.Login.Password,
                 RememberMe = model.Login.RememberMe,
                 Username = model.Login.Username,
             };
-            var portalSettings = new Common.Models.ReadOnlyWebPortalSettings();
+            var portalSettings = new ReadOnlyWebPortalSettings();
             var isWebCredentials = "true".Equals(portalSettings.IsWebCredentials.Value);
             var credentialHelper = new CredentialHelper(loginModel.Domain, loginModel.Username, loginModel.Password, isWebCredentials);
             var isAdmin = false;
@@ -176,7 +176,7 @@ namespace WebPortal.Controllers
             // 2FA defaults to required and is only switched off by the specific license or status
             // cases below. When TwoFactorSettings is disabled as a whole, this flag is never read.
             var requires2FA = true;
-            if (twoFactorSettings.IsEnabled() == true)
+            if (twoFactorSettings.IsEnabled())
             {
                 logger.LogDebug("MFA is enabled");
 
@@ -210,7 +210,7 @@ namespace WebPortal.Controllers
 
                 // No cookie is issued on this path. The user gets the code-entry view and is not
                 // signed in.
-                if (requires2FA == true)
+                if (requires2FA)
                 {
                     // redirect to Two-Factor Auth.
                     var mfaModel = new MultiFactorAuthViewModel()
