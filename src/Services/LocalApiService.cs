@@ -47,13 +47,13 @@ namespace WebPortal.Services
 
             if (string.IsNullOrEmpty(username))
             {
-                log.Debug($"Cannot get application servers uris for an empty username");
+                log.Debug("Cannot get application servers uris for an empty username");
                 errorMessage = "username is empty";
                 return false;
             }
 
             // Call the server to retrieve target server uri and validate that we are authorized to access the server
-            string uri = $"/api/servers/choose";
+            string uri = "/api/servers/choose";
             var parameters = new Dictionary<string, string>
             {
                 { "username", username },
@@ -76,7 +76,7 @@ namespace WebPortal.Services
             catch (Exception ex)
             {
                 log.Error($"An error occurred while deserializing response {serversResponseString}", ex);
-                errorMessage = $"Cannot deserialize received response";
+                errorMessage = "Cannot deserialize received response";
                 return false;
             }
 
@@ -84,8 +84,8 @@ namespace WebPortal.Services
             // server.
             if (serversResponse == null || serversResponse.Count == 0)
             {
-                log.Error($"Deserialized response contains 0 servers URIs or is null");
-                errorMessage = $"Deseserialized response is null or empty";
+                log.Error("Deserialized response contains 0 servers URIs or is null");
+                errorMessage = "Deserialized response is null or empty";
                 return false;
             }
 
@@ -95,7 +95,7 @@ namespace WebPortal.Services
         /// <summary>
         /// Sends a GET request to the specified absolute URI with optional parameters.
         /// </summary>
-        /// <param name="uri">The absolute URI to which the request will be sent.</param>
+        /// <param name="localAbsoluteUri">The absolute URI to which the request will be sent.</param>
         /// <param name="response">The response obtained from the server if the request is successful.</param>
         /// <param name="errorMessage">The error message if the request encounters any issues.</param>
         /// <param name="parameters">Optional parameters to be included in the request.</param>

@@ -20,7 +20,7 @@ namespace WebPortal.Tests
                 Assert.True(service.TryGetServerUris("alice", out servers, out _, new List<string> { "APP02" }));
                 Assert.Equal("APP02", Assert.Single(servers).Name);
                 Assert.False(service.TryGetServerUris("nobody", out _, out var error));
-                Assert.Equal("Deseserialized response is null or empty", error);
+                Assert.Equal("Deserialized response is null or empty", error);
                 Assert.False(service.TryGetServerUris("", out _, out error));
                 Assert.Equal("username is empty", error);
             }
