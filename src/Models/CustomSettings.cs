@@ -7,11 +7,11 @@ namespace WebPortal.Models
     {
         public string UseSamlPasswordClaim { get; set; } = ""; // Use SAML password claim to forward the password to the backend service for authentication. ex use with DUO
         public bool UseApplicationFullPath { get; set; }       // Specifies if the application full path must be set in the Html5 connection string or only the executable file name
+        public bool EnableAutoWindowsAuthenticationOnLocalhost { get; set; }
+        public bool EnablePasswordEncryption { get; set; }     // Enable or disable password encryption
         /// <summary>
         /// The Dev values are kept as plain strings; empty means not set.
         /// </summary>
-        public bool EnableAutoWindowsAuthenticationOnLocalhost { get; set; }
-        public bool EnablePasswordEncryption { get; set; }     // Enable or disable password encryption
         public string DevDomain { get; set; } = "";
         public string DevUsername { get; set; } = "";
         public string DevPassword { get; set; } = "";
